@@ -1,0 +1,7 @@
+namespace SyteVia.ClientUpdater
+{
+  public enum ClientUpdaterExitCode
+  {
+    FatalExceptionOccurred = 1
+  }
+}
