@@ -142,10 +142,13 @@ namespace SyteVia.ClientUpdater
       TryRunClientPruneLogFunctionality();
 
       bool isNewInstance = false;
-      // The mutex is named after the process and is local to the session. isNewInstance is not
-      // checked, so a second copy still runs the full check.
+      // The mutex is named after the process and is local to the session. A second copy ends
+      // without checking.
       using (Mutex mutex = new Mutex(true, string.Format("Local\\{0}", Process.GetCurrentProcess().ProcessName), out isNewInstance))
       {
+        if (!isNewInstance)
+          return;
+
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
