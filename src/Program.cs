@@ -168,8 +168,7 @@ namespace SyteVia.ClientUpdater
             {
               if (string.Compare(configFileInfo.Extension, ".dat", true) == 0 && configFileInfo.Exists)
               {
-                string configFullPath = configFileInfo.FullName;
-                p_config = DFFConfig.Load(configFullPath);
+                p_config = DFFConfig.Load(configFileInfo.FullName);
                 p_config.SetAsSingletonInstance();
               }
             }
@@ -328,7 +327,6 @@ namespace SyteVia.ClientUpdater
 
     private static void GetCommandLineArguments(out string[] args)
     {
-      args = null;
       args = System.Environment.GetCommandLineArgs();
     }
 
