@@ -66,7 +66,7 @@ namespace SyteVia.ClientUpdater.Tests
           }
           else
           {
-            context.Response.StatusCode = 404;
+            context.Response.StatusCode = (int)HttpStatusCode.NotFound;
           }
           context.Response.Close();
         }

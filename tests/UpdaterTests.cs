@@ -29,7 +29,7 @@ namespace SyteVia.ClientUpdater.Tests
       using (UpdateServer server = new UpdateServer("99.0").Start())
       using (Updater updater = new Updater(server.Url))
       {
-        Assert.Equal(1, updater.Run());
+        Assert.Equal((int)ClientUpdaterExitCode.FatalExceptionOccurred, updater.Run());
         string log = File.ReadAllText(updater.ExceptionLog);
         Assert.Contains("Category=Client", log);
         Assert.Contains("EngineUpdateFound", log);
@@ -62,7 +62,7 @@ namespace SyteVia.ClientUpdater.Tests
       using (Updater updater = new Updater("http://127.0.0.1:1/"))
       {
         File.Delete(updater.DatPath);
-        Assert.Equal(1, updater.Run());
+        Assert.Equal((int)ClientUpdaterExitCode.FatalExceptionOccurred, updater.Run());
         Assert.Contains("Category=Client", File.ReadAllText(updater.ExceptionLog));
       }
     }
